@@ -26,7 +26,7 @@ namespace SelnoRen.AiProxy
                 && request.Path == "/v1/chat/completions")
             {
                 string parseError;
-                JsonValue body = JsonValue.Parse(Utf8NoBom.GetString(request.Body ?? new byte[0]), out parseError);
+                JsonValue body = JsonValue.Parse(Utf8NoBom.GetString(request.Body), out parseError);
                 if (body != null && body.Kind == JsonKind.Object)
                 {
                     JsonValue stream = body.Get("stream");
@@ -59,7 +59,6 @@ namespace SelnoRen.AiProxy
         private static void WriteBody(HttpWebRequest http, byte[] body)
         {
             if (http.Method != "POST") return;
-            if (body == null) body = new byte[0];
             http.ContentLength = body.Length;
             using (Stream s = http.GetRequestStream())
             {
