@@ -46,6 +46,25 @@ namespace SelnoRen.AiProxy.Tests
             return "\"" + Exe + "\" --upstream http://127.0.0.1:9 --ready-file \"" + _ready + "\" " + extra;
         }
 
+        private int ReadyPid()
+        {
+            string ready = File.ReadAllText(_ready);
+            return int.Parse(ready.Substring(ready.IndexOf("\"pid\":", StringComparison.Ordinal) + 6).Split(',')[0]);
+        }
+
+        // /proc/<pid>/status 的 SigCgt 掩码里 SIGINT（2）是第 1 位
+        private static bool CatchesSigint(string status)
+        {
+            foreach (string line in File.ReadAllLines(status))
+            {
+                if (line.StartsWith("SigCgt:", StringComparison.Ordinal))
+                {
+                    return (Convert.ToUInt64(line.Substring(7).Trim(), 16) & 2UL) != 0;
+                }
+            }
+            return false;
+        }
+
         private int RunToExit(string extra, string key)
         {
             using (Process p = Launch("mono", ProxyArgs(extra), key))
@@ -172,7 +191,8 @@ namespace SelnoRen.AiProxy.Tests
         [Fact]
         public void CtrlCStopsAndExitsZero()
         {
-            string command = "mono " + ProxyArgs("").Replace("\"", "'");
+            // exec：^C 只交给 mono（dash 不 exec 时自己也收到 SIGINT，退出码变成 130）；TERM 取用户终端的常见值
+            string command = "exec env TERM=xterm mono " + ProxyArgs("").Replace("\"", "'");
             using (Process p = Launch("script", "-qefc \"" + command + "\" /dev/null", Key))
             {
                 StringBuilder screen = new StringBuilder();
@@ -188,6 +208,9 @@ namespace SelnoRen.AiProxy.Tests
                 Assert.True(ReadyFile.ExistsOk(_ready));
                 p.StandardInput.Write("\u001b[1;1R");
                 p.StandardInput.Flush();
+                // ^C 只在 Mono 装好 SIGINT 处理之后才发（之前发会直接杀掉进程，退出码 130）
+                string status = "/proc/" + ReadyPid() + "/status";
+                while (!CatchesSigint(status) && sw.ElapsedMilliseconds < 20000) Thread.Sleep(50);
                 for (int i = 0; i < 30 && !p.WaitForExit(300); i++)
                 {
                     p.StandardInput.Write("\u0003");
@@ -206,8 +229,7 @@ namespace SelnoRen.AiProxy.Tests
             using (Process sh = Launch("sh", "-c 'mono " + ProxyArgs("").Replace("\"", "") + " >/dev/null 2>&1 & read line'", Key))
             {
                 Assert.True(ReadyFile.WaitOk(_ready, 20000));
-                string ready = File.ReadAllText(_ready);
-                int pid = int.Parse(ready.Substring(ready.IndexOf("\"pid\":", StringComparison.Ordinal) + 6).Split(',')[0]);
+                int pid = ReadyPid();
                 Assert.True(Directory.Exists("/proc/" + pid));
                 sh.StandardInput.Close();
                 Assert.True(sh.WaitForExit(10000));
