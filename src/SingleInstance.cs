@@ -94,10 +94,9 @@ namespace SelnoRen.AiProxy
                     error = "已有 ai-proxy 实例在运行（单实例锁被占用：" + name + "）";
                     return false;
                 }
-                SingleInstance instance0 = new SingleInstance();
-                instance0._mutex = mutex;
-                instance0._owned = true;
-                instance = instance0;
+                instance = new SingleInstance();
+                instance._mutex = mutex;
+                instance._owned = true;
                 return true;
             }
             catch (Exception ex)
