@@ -127,8 +127,7 @@ namespace SelnoRen.AiProxy
         {
             error = null;
             Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            int i;
-            for (i = 0; i < args.Length; i++)
+            for (int i = 0; i < args.Length; i++)
             {
                 string token = args[i];
                 // Null or empty tokens are skipped, so an empty argument does not count as an
