@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 
 namespace SelnoRen.AiProxy
 {
@@ -116,7 +117,7 @@ namespace SelnoRen.AiProxy
                 {
                     return true;
                 }
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
             }
             return ExistsOk(path);
         }

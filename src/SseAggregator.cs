@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net;
@@ -14,7 +15,7 @@ namespace SelnoRen.AiProxy
         private readonly int _idleTimeoutMs;
         private readonly int _totalTimeoutMs;
         private readonly int _firstContentTimeoutMs;
-        private readonly System.Diagnostics.Stopwatch _total = System.Diagnostics.Stopwatch.StartNew();
+        private readonly Stopwatch _total = Stopwatch.StartNew();
         private long _lastActivityTicks;
         private Timer _timer;
         private string _reason;
@@ -43,7 +44,7 @@ namespace SelnoRen.AiProxy
 
         public void Touch()
         {
-            Interlocked.Exchange(ref _lastActivityTicks, System.Diagnostics.Stopwatch.GetTimestamp());
+            Interlocked.Exchange(ref _lastActivityTicks, Stopwatch.GetTimestamp());
         }
 
         // 见到第一块非空文本后置 true：此前按首块超时判定，此后按空闲超时判定
@@ -76,11 +77,11 @@ namespace SelnoRen.AiProxy
             {
                 return;
             }
-            long nowTicks = System.Diagnostics.Stopwatch.GetTimestamp();
+            long nowTicks = Stopwatch.GetTimestamp();
             long lastTicks = Interlocked.Read(ref _lastActivityTicks);
             // Stopwatch ticks are not TimeSpan ticks, so they are converted through Frequency. For
             // example, 5,000,000 ticks at 10 MHz is 500 ms.
-            double idleMs = (nowTicks - lastTicks) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+            double idleMs = (nowTicks - lastTicks) * 1000.0 / Stopwatch.Frequency;
             double totalMs = _total.Elapsed.TotalMilliseconds;
             string reason = null;
             // 优先级 total > first_event > idle
